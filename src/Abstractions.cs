@@ -3,7 +3,6 @@ using MailKit;
 using MailKit.Net.Smtp;
 using MailKit.Security;
 using MimeKit;
-using GlobaleDefinitionen = ElvoNex.GlobaleDefinitionen.Basis.Backend.GlobaleDefinitionen;
 
 namespace ElvoNex.Implementationen
 {
@@ -51,6 +50,9 @@ namespace ElvoNex.Implementationen
         GlobaleDefinitionen.Ergebnis SendeMail( MailClientErstellerParameter mailClientErstellerParameter, IList< MimeMessageErstellerParameter > mimeMessageErstellerParameterListe );
     }
 
+    /// <summary>
+    /// Builds a single message and reports errors through the result.
+    /// </summary>
     public interface IMimeMessageErsteller
     {
         GlobaleDefinitionen.Ergebnis< MimeMessage > Erstelle( MimeMessageErstellerParameter mimeMessageErstellerParameter );

@@ -21,4 +21,27 @@ namespace ElvoNex.Implementationen
         BteOrdRsp,
         BteDesAdv
     }
+
+    /// <summary>
+    /// NichtDefiniert comes first, so an unset connection type is recognisable and rejected.
+    /// </summary>
+    public enum MailserverVerbindungsart
+    {
+        NichtDefiniert,
+        Imap,
+        Pop3,
+        Smtp
+    }
+
+    /// <summary>
+    /// Kept in this namespace, so it does not clash with Microsoft.Identity.Client.LogLevel.
+    /// </summary>
+    public enum LogLevel
+    {
+        Info,
+        Information,
+        Hinweis,
+        Error,
+        Fehler
+    }
 }

@@ -101,7 +101,7 @@ namespace ElvoNex.Implementationen
                     return;
                 }
                     
-                FehlerObjekt _SpeichereMailAnhaenge = _SpeichereMailAnhaenge(_Mail.Attachments.ToList());
+                FehlerObjekt _SpeichereMailAnhaenge = this._SpeichereMailAnhaenge(_Mail.Attachments.ToList());
                 if (_SpeichereMailAnhaenge.HatFehler())
                 {
                     _Fehler.AddRange(_SpeichereMailAnhaenge);

@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ElvoNex.GlobaleDefinitionen.Basis.Backend;
+using GlobaleDefinitionen;
 using MailKit;
 using MailKit.Net.Pop3;
 using MimeKit;
-using GlobaleDefinitionen = ElvoNex.GlobaleDefinitionen.Basis.Backend.GlobaleDefinitionen;
 
 namespace ElvoNex.Implementationen
 {

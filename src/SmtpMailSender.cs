@@ -1,9 +1,8 @@
 using System;
-using ElvoNex.GlobaleDefinitionen.Basis.Backend;
+using GlobaleDefinitionen;
 using MailKit.Net.Smtp;
 using MimeKit;
 using MimeKit.Text;
-using GlobaleDefinitionen = ElvoNex.GlobaleDefinitionen.Basis.Backend.GlobaleDefinitionen;
 
 namespace ElvoNex.Implementationen
 {
