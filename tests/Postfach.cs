@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using ElvoNex.Implementationen;
@@ -20,6 +22,15 @@ namespace Backend.Tests
     {
         public const string Login = "test@localhost";
         public const string Passwort = "geheim";
+
+        /// <summary>
+        /// The bearer token that Dovecot and the sign-in stand-in share, from stubs/mailserver/token.
+        /// </summary>
+        public static string Token()
+        {
+            string zeile = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "token")).Trim();
+            return zeile.Substring(zeile.IndexOf("{PLAIN}", StringComparison.Ordinal) + "{PLAIN}".Length);
+        }
 
         public static MailClientErstellerParameter Zugang(MailserverVerbindungsart verbindungsart)
         {
