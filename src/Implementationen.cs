@@ -59,14 +59,11 @@ namespace Implementationen
     public class VerzeichnisBasisOperationen : IVerzeichnisBasisOperationen
     {
         /// <summary>
-        /// Creates the folder, with any missing parents, when it does not exist yet.
+        /// Creates the folder, with any missing parents; an existing folder is left as it is.
         /// </summary>
         public void PruefeUndErstelleVerzeichnisse(string pfad)
         {
-            if (!ExistiertDasVerzeichnis(pfad))
-            {
-                Directory.CreateDirectory(pfad);
-            }
+            Directory.CreateDirectory(pfad);
         }
 
         public bool ExistiertDasVerzeichnis(string pfad)
