@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
@@ -27,9 +28,10 @@ namespace ElvoNex.Implementationen
             _ErstelleScopes();
             _ErstelleClientAnwendung();
 
-            // A new token is fetched only when none is held or it expires within one minute of
-            // now, so a connection is not opened with a token about to lapse.
-            if (_Result == null || _Result.ExpiresOn.DateTime < global::Implementationen.DatumsBereitsteller.Jetzt().AddMinutes(1))
+            // A new token is fetched when none is held, it was fetched for another login or scope,
+            // or it expires within one minute of now, so a connection is not opened with a token
+            // about to lapse.
+            if (_Result == null || !_AccountDatenVorhanden() || !_Result.Scopes.Contains(_Scopes.Last()) || _Result.ExpiresOn.LocalDateTime < global::Implementationen.DatumsBereitsteller.Jetzt().AddMinutes(1))
             {
                 // Blocks on the async call via Result; a failure surfaces wrapped in an
                 // AggregateException.

@@ -55,6 +55,20 @@ namespace Backend.Tests
             Assert.Equal(new[] { "Beleg OAuth2" }, Postfach.Nachrichten(1).Select(x => x.Subject));
         }
 
+        [Fact]
+        public void Erstelle_HoltFuerAndereVerbindungsartNeuenToken()
+        {
+            var mailClientErsteller = new MailClientErsteller();
+            mailClientErsteller.Erstelle(_Zugang(MailserverVerbindungsart.Imap, Postfach.Passwort, null)).Inhalt.Dispose();
+            var parameter = _Zugang(MailserverVerbindungsart.Smtp, Postfach.Passwort, null);
+
+            Ergebnis<IMailService> ergebnis = mailClientErsteller.Erstelle(parameter);
+
+            Assert.True(ergebnis.Erfolgreich(), ergebnis.Fehler.Anzeigetext());
+            Assert.Equal(Postfach.Token(), parameter.Token);
+            ergebnis.Inhalt.Dispose();
+        }
+
         [Theory]
         [InlineData("geheim", "falscher-token", "Authentication failed")]
         [InlineData("falsch", null, "AADSTS50126")]
