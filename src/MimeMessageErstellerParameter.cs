@@ -148,16 +148,16 @@ namespace ElvoNex.Implementationen
         }
 
         /// <summary>
-        /// Hashes the collections by reference while Equals compares their contents, so equal
-        /// objects with different collection instances can give different hash codes.
+        /// Hashes only the collections' sizes, as Equals compares their contents in any order, so
+        /// equal objects give equal hash codes.
         /// </summary>
         public override int GetHashCode()
         {
             unchecked
             {
-                var hashCode = Empfaenger?.GetHashCode() ?? 0;
-                hashCode = (hashCode * 397) ^ (BccEmpfaenger?.GetHashCode() ?? 0);
-                hashCode = (hashCode * 397) ^ (ListeAnhaenge?.GetHashCode() ?? 0);
+                var hashCode = Empfaenger?.Count ?? 0;
+                hashCode = (hashCode * 397) ^ (BccEmpfaenger?.Count ?? 0);
+                hashCode = (hashCode * 397) ^ (ListeAnhaenge?.Count ?? 0);
                 hashCode = (hashCode * 397) ^ (SenderEmail?.GetHashCode() ?? 0);
                 hashCode = (hashCode * 397) ^ (SenderName?.GetHashCode() ?? 0);
                 hashCode = (hashCode * 397) ^ (Text?.GetHashCode() ?? 0);
