@@ -59,14 +59,13 @@ namespace ElvoNex.Implementationen
 
                 _SendeMail(mimeMessages);
 
-                // If an exception is thrown earlier, this disconnect is skipped and the connection
-                // stays open.
                 _SchliesseVerbindung();
 
                 return _FehlerObjekt.HatFehler() ? Ergebnis.Fehlschlag(_FehlerObjekt) : Ergebnis.Erfolg();
             }
             catch (Exception exception)
             {
+                _SchliesseVerbindung();
                 return _BehandleException(null, exception);
             }
         }
@@ -109,7 +108,7 @@ namespace ElvoNex.Implementationen
                     }
                     else
                     {
-                        _FehlerObjekt.Add($"MailSender: Fehler bei der Erstellung der Mail-Nachricht. Die Mail für den Empfänger {mimeMessageErstellerParameter.Empfaenger.FirstOrDefault().Key} mit dem Betreff {mimeMessageErstellerParameter.Titel} konnte nicht ersellt werden.");
+                        _FehlerObjekt.Add($"MailSender: Fehler bei der Erstellung der Mail-Nachricht. Die Mail für den Empfänger {mimeMessageErstellerParameter.Empfaenger?.FirstOrDefault().Key} mit dem Betreff {mimeMessageErstellerParameter.Titel} konnte nicht ersellt werden.");
                     }
                 });
 
@@ -150,9 +149,10 @@ namespace ElvoNex.Implementationen
 
         private void _SchreibeFehlermeldungen(int index, MimeMessage[] zuVersendendeMails, Ergebnis ergebnis)
         {
-            // The doubled braces keep a literal {0} in the interpolated string for the later
-            // string.Format.
-            var anzeigetext = $"MailSender: Fehler beim Versenden der E-Mail/s mit dem Beleg/en: '{{0}}' {Environment.NewLine}" + ergebnis.Fehler;
+            // The doubled braces keep literal {0} and {1} in the interpolated string for the later
+            // string.Format; the error goes in as {1}, so braces in its text are not read as
+            // placeholders.
+            var anzeigetext = $"MailSender: Fehler beim Versenden der E-Mail/s mit dem Beleg/en: '{{0}}' {Environment.NewLine}{{1}}";
             var vorname = string.Empty;
 
             // Starts at the failed message, so the list holds the failed one and every one not yet
@@ -166,8 +166,8 @@ namespace ElvoNex.Implementationen
                 }
             }
 
-            LogSchreiber.SchreibeLogEintrag(LogLevel.Error, string.Format(anzeigetext, vorname));
-            _FehlerObjekt.Add(string.Format(anzeigetext, vorname));
+            LogSchreiber.SchreibeLogEintrag(LogLevel.Error, string.Format(anzeigetext, vorname, ergebnis.Fehler));
+            _FehlerObjekt.Add(string.Format(anzeigetext, vorname, ergebnis.Fehler));
         }
 
         private void _SchliesseVerbindung()

@@ -42,10 +42,11 @@ namespace Backend.Tests
         {
             Postfach.Leere();
 
-            var ergebnis = new MailSender().SendeMail(Postfach.Zugang(MailserverVerbindungsart.Smtp), new List<MimeMessageErstellerParameter> { _Nachricht("Beleg 3", "kein@@empfaenger"), _Nachricht("Beleg 4", "kunde@example.com") });
+            var ergebnis = new MailSender().SendeMail(Postfach.Zugang(MailserverVerbindungsart.Smtp), new List<MimeMessageErstellerParameter> { _Nachricht("Beleg 3", "kein@@empfaenger"), new MimeMessageErstellerParameter { Titel = "Beleg 5", Text = "Ohne Empfänger.", SenderEmail = "absender@example.com" }, _Nachricht("Beleg 4", "kunde@example.com") });
 
             Assert.False(ergebnis.Erfolgreich());
             Assert.Contains("Empfänger kein@@empfaenger mit dem Betreff Beleg 3", ergebnis.Fehler.Anzeigetext());
+            Assert.Contains("mit dem Betreff Beleg 5", ergebnis.Fehler.Anzeigetext());
             Assert.Equal(new[] { "Beleg 4" }, Postfach.Nachrichten(1).Select(x => x.Subject));
         }
     }
