@@ -129,9 +129,10 @@ namespace ElvoNex.Implementationen
 
         private SearchQuery _ErstelleFilterFuerMailAbruf()
         {
-            // And binds before Or: unread messages containing the file extension, or any message
-            // containing the subject text, read or not.
-            return SearchQuery.NotSeen.And(SearchQuery.MessageContains(_AbrufParameter.DateiEndung))
+            // And binds before Or: unread messages containing the file extension and the subject
+            // text, or any message containing the subject text, read or not; a message without the
+            // subject text never matches.
+            return SearchQuery.NotSeen.And(SearchQuery.MessageContains(_AbrufParameter.DateiEndung)).And(SearchQuery.MessageContains(_AbrufParameter.BetreffzeileSuchText))
                 .Or(SearchQuery.MessageContains(_AbrufParameter.BetreffzeileSuchText));
         }
 

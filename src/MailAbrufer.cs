@@ -38,16 +38,15 @@ namespace ElvoNex.Implementationen
                 _PruefeParameter(mailClientErstellerParameter, abrufParameter);
                 _ErstelleMailAnhangAbrufer(mailClientErstellerParameter);
                 Ergebnis _Ergebnis = _RufeAnhaengeAb(abrufParameter);
-                // Only reached on success; when an exception is thrown the connection is left
-                // open.
                 _SchliesseVerbindung();
 
                 return _Ergebnis;
             }
             catch (Exception ex)
             {
-                // Exceptions are turned into a result by the base class instead of propagating to
-                // the caller.
+                // The connection is closed here too; exceptions are turned into a result by the base
+                // class instead of propagating to the caller.
+                _SchliesseVerbindung();
                 return _BehandleException(ex: ex);
             }
         }

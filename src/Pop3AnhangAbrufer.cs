@@ -100,7 +100,9 @@ namespace ElvoNex.Implementationen
 
                 foreach( KeyValuePair< int, MimeMessage > kvPair in mailDictionary )
                 {
-                    if( _SuchtextIstInBetreffzeileNichtEnthalten( kvPair.Value ) )
+                    // A mail without attachments is skipped like one without the search text, so it
+                    // is not deleted with nothing saved.
+                    if( _SuchtextIstInBetreffzeileNichtEnthalten( kvPair.Value ) || !kvPair.Value.Attachments.Any() )
                     {
                         continue;
                     }
