@@ -64,11 +64,16 @@ namespace ElvoNex.Implementationen
 
         /// <summary>
         /// Opens and signs in a real connection just to test the credentials; the client in the
-        /// result is left connected.
+        /// result is disconnected again.
         /// </summary>
         public Ergebnis PruefeZugangsdaten(MailClientErstellerParameter mailClientErstellerParameter)
         {
-            return Erstelle(mailClientErstellerParameter);
+            Ergebnis<IMailService> ergebnis = Erstelle(mailClientErstellerParameter);
+            if (ergebnis.Erfolgreich())
+            {
+                ergebnis.Inhalt.Disconnect(true);
+            }
+            return ergebnis;
         }
 
         #endregion
@@ -107,8 +112,8 @@ namespace ElvoNex.Implementationen
         {
             try
             {
-                // IMAP and POP3 connect with a plain SSL flag, while SMTP uses the mapped socket
-                // option; the error text mentions SMTP for both.
+                // IMAP and POP3 connect with a plain SSL flag unless a StartTls option is set, while
+                // SMTP uses the mapped socket option; the error text mentions SMTP for both.
                 if (_MailClientErstellerParameter.IstMailAbruf())
                 {
                     _ErstelleConnectionFuerMailAbruf();
@@ -126,7 +131,16 @@ namespace ElvoNex.Implementationen
 
         private void _ErstelleConnectionFuerMailAbruf()
         {
-            // Any option other than None, StartTls included, asks for SSL on connect here.
+            // The StartTls options upgrade the plain connection, mapped as for SMTP; any other
+            // option than None asks for SSL on connect here.
+            if (_MailClientErstellerParameter.SecureSocketOptions == MailClientSecureSocketOptions.StartTls || _MailClientErstellerParameter.SecureSocketOptions == MailClientSecureSocketOptions.StartTlsWhenAvailable)
+            {
+                _MailClient.Connect(_MailClientErstellerParameter.MailServer,
+                                    _MailClientErstellerParameter.MailPort,
+                                    _MappeSecureSocketOptions(_MailClientErstellerParameter.SecureSocketOptions));
+                return;
+            }
+
             _MailClient.Connect(_MailClientErstellerParameter.MailServer,
                                 _MailClientErstellerParameter.MailPort,
                                 _MailClientErstellerParameter.SecureSocketOptions != MailClientSecureSocketOptions.None);
@@ -190,6 +204,8 @@ namespace ElvoNex.Implementationen
             }
             catch (Exception exception)
             {
+                // The client connected but not signed in is closed, as no caller gets it.
+                _MailClient.Dispose();
                 throw new ErgebnisFehler("Fehler bei der MailClient-Autorisierung. " + exception.Message);
             }
         }

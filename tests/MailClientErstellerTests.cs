@@ -8,17 +8,19 @@ namespace Backend.Tests
     public class MailClientErstellerTests
     {
         [Theory]
-        [InlineData(MailserverVerbindungsart.Smtp)]
-        [InlineData(MailserverVerbindungsart.Imap)]
-        [InlineData(MailserverVerbindungsart.Pop3)]
-        public void PruefeZugangsdaten_MeldetErfolgMitRichtigemPasswort(MailserverVerbindungsart verbindungsart)
+        [InlineData(MailserverVerbindungsart.Smtp, MailClientSecureSocketOptions.None)]
+        [InlineData(MailserverVerbindungsart.Imap, MailClientSecureSocketOptions.None)]
+        [InlineData(MailserverVerbindungsart.Pop3, MailClientSecureSocketOptions.None)]
+        [InlineData(MailserverVerbindungsart.Imap, MailClientSecureSocketOptions.StartTlsWhenAvailable)]
+        public void PruefeZugangsdaten_MeldetErfolgMitRichtigemPasswort(MailserverVerbindungsart verbindungsart, MailClientSecureSocketOptions secureSocketOptions)
         {
-            var ergebnis = new MailClientErsteller().PruefeZugangsdaten(Postfach.Zugang(verbindungsart));
+            var parameter = Postfach.Zugang(verbindungsart);
+            parameter.SecureSocketOptions = secureSocketOptions;
+
+            var ergebnis = new MailClientErsteller().PruefeZugangsdaten(parameter);
 
             Assert.True(ergebnis.Erfolgreich(), ergebnis.Fehler.Anzeigetext());
-            IMailService client = ((Ergebnis<IMailService>)ergebnis).Inhalt;
-            Assert.True(client.IsAuthenticated);
-            client.Dispose();
+            Assert.False(((Ergebnis<IMailService>)ergebnis).Inhalt.IsConnected);
         }
 
         [Theory]
