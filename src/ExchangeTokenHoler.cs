@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Net;
-using System.Threading;
 using System.Threading.Tasks;
 using GlobaleDefinitionen;
+using Implementationen;
 using Microsoft.Identity.Client;
 
 namespace ElvoNex.Implementationen
@@ -31,7 +31,7 @@ namespace ElvoNex.Implementationen
             // A new token is fetched when none is held, it was fetched for another login or scope,
             // or it expires within one minute of now, so a connection is not opened with a token
             // about to lapse.
-            if (_Result == null || !_AccountDatenVorhanden() || !_Result.Scopes.Contains(_Scopes.Last()) || _Result.ExpiresOn.LocalDateTime < global::Implementationen.DatumsBereitsteller.Jetzt().AddMinutes(1))
+            if (_Result == null || !_AccountDatenVorhanden() || !_Result.Scopes.Contains(_Scopes.Last()) || _Result.ExpiresOn.LocalDateTime < DatumsBereitsteller.Jetzt().AddMinutes(1))
             {
                 // Blocks on the async call via Result; a failure surfaces wrapped in an
                 // AggregateException.
@@ -105,11 +105,10 @@ namespace ElvoNex.Implementationen
 
         private async Task<AuthenticationResult> _ErwerbeAuthentifizierungstoken()
         {
-            CancellationToken cancellationToken = default(CancellationToken);
             LogSchreiber.SchreibeLogEintrag(LogLevel.Information, "ExchangeTokenHoler: Authentifizierungstoken wird neu geholt...");
             // The password string is turned into a SecureString through NetworkCredential, as this
             // MSAL call expects.
-            AuthenticationResult _AuthentifizierungsResult = await _PublicClientApplication.AcquireTokenByUsernamePassword(_Scopes, _MailParameter.Login, new NetworkCredential("", _MailParameter.Passwort).SecurePassword).ExecuteAsync(cancellationToken);
+            AuthenticationResult _AuthentifizierungsResult = await _PublicClientApplication.AcquireTokenByUsernamePassword(_Scopes, _MailParameter.Login, new NetworkCredential("", _MailParameter.Passwort).SecurePassword).ExecuteAsync();
                 
             if (_AuthentifizierungsResult == null) 
                 throw new Exception("ExchangeTokenHoler: Authentifizierungstoken konnte nicht geholt werden.");
