@@ -36,9 +36,9 @@ namespace Implementationen
                 _Fehler.Add(meldung);
             }
 
-            if (ex is ErgebnisFehler)
+            if (ex is ErgebnisFehler ergebnisFehler)
             {
-                _Fehler.AddRange(((ErgebnisFehler)ex).Fehler);
+                _Fehler.AddRange(ergebnisFehler.Fehler);
             }
             else
             {

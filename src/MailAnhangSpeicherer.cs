@@ -126,10 +126,8 @@ namespace ElvoNex.Implementationen
                 {
                     // Attached messages are written as full MIME messages; other parts are decoded
                     // from their transfer encoding.
-                    if (anhang is MessagePart)
+                    if (anhang is MessagePart _MailPart)
                     {
-                        var _MailPart = (MessagePart) anhang;
-
                         _MailPart.Message.WriteTo(_Stream);
                     }
                     else
