@@ -98,9 +98,7 @@ namespace ElvoNex.Implementationen
                 return false;
             }
 
-            var sindDieListenIdentisch = listOne.All(listTwo.Contains) && listTwo.All(listOne.Contains);
-
-            return sindDieListenIdentisch;
+            return listOne.All(listTwo.Contains) && listTwo.All(listOne.Contains);
         }
 
         /// <summary>
@@ -119,9 +117,7 @@ namespace ElvoNex.Implementationen
                 return false;
             }
 
-            var ergebnis = dictOne.All(x => dictTwo.ContainsKey(x.Key) && dictOne[x.Key] == dictTwo[x.Key]) && dictTwo.All(x => dictOne.ContainsKey(x.Key) && dictOne[x.Key] == dictTwo[x.Key]);
-
-            return ergebnis;
+            return dictOne.All(x => dictTwo.ContainsKey(x.Key) && dictOne[x.Key] == dictTwo[x.Key]) && dictTwo.All(x => dictOne.ContainsKey(x.Key) && dictOne[x.Key] == dictTwo[x.Key]);
         }
 
         /// <summary>
