@@ -92,7 +92,7 @@ namespace ElvoNex.Implementationen
 
             _VorhandeneMailIds.Each(x =>
             {
-                var _Mail = _HoleMailNachrichfuer(x);
+                var _Mail = _HoleMailNachrichtFuer(x);
 
                 // Messages that failed to load or have no attachments are logged and skipped, and
                 // are never flagged for deletion.
@@ -141,7 +141,7 @@ namespace ElvoNex.Implementationen
             return _MailFolder.Search(filter);
         }
 
-        private MimeMessage _HoleMailNachrichfuer(UniqueId id)
+        private MimeMessage _HoleMailNachrichtFuer(UniqueId id)
         {
             return _MailFolder.GetMessage(id);
         }

@@ -77,7 +77,7 @@ namespace ElvoNex.Implementationen
         }
 
         #endregion
-        #region Methodem
+        #region Methoden
 
         /// <summary>
         /// The parameters are checked and stored before the client is created, because client

@@ -153,7 +153,7 @@ namespace ElvoNex.Implementationen
             // string.Format; the error goes in as {1}, so braces in its text are not read as
             // placeholders.
             var anzeigetext = $"MailSender: Fehler beim Versenden der E-Mail/s mit dem Beleg/en: '{{0}}' {Environment.NewLine}{{1}}";
-            var vorname = string.Empty;
+            var empfaengerNamen = string.Empty;
 
             // Starts at the failed message, so the list holds the failed one and every one not yet
             // tried; only the first recipient's display name of each is listed.
@@ -162,12 +162,12 @@ namespace ElvoNex.Implementationen
                 var mailto = zuVersendendeMails[j].To.FirstOrDefault();
                 if (mailto != null)
                 {
-                    vorname = vorname + Environment.NewLine + mailto.Name;
+                    empfaengerNamen = empfaengerNamen + Environment.NewLine + mailto.Name;
                 }
             }
 
-            LogSchreiber.SchreibeLogEintrag(LogLevel.Error, string.Format(anzeigetext, vorname, ergebnis.Fehler));
-            _FehlerObjekt.Add(string.Format(anzeigetext, vorname, ergebnis.Fehler));
+            LogSchreiber.SchreibeLogEintrag(LogLevel.Error, string.Format(anzeigetext, empfaengerNamen, ergebnis.Fehler));
+            _FehlerObjekt.Add(string.Format(anzeigetext, empfaengerNamen, ergebnis.Fehler));
         }
 
         private void _SchliesseVerbindung()
