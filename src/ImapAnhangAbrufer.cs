@@ -129,11 +129,9 @@ namespace ElvoNex.Implementationen
 
         private SearchQuery _ErstelleFilterFuerMailAbruf()
         {
-            // And binds before Or: unread messages containing the file extension and the subject
-            // text, or any message containing the subject text, read or not; a message without the
-            // subject text never matches.
-            return SearchQuery.NotSeen.And(SearchQuery.MessageContains(_AbrufParameter.DateiEndung)).And(SearchQuery.MessageContains(_AbrufParameter.BetreffzeileSuchText))
-                .Or(SearchQuery.MessageContains(_AbrufParameter.BetreffzeileSuchText));
+            // Any message containing the subject text, read or not; the file extension is checked
+            // when each attachment is saved.
+            return SearchQuery.MessageContains(_AbrufParameter.BetreffzeileSuchText);
         }
 
         private IList<UniqueId> _LadeMailIdsFuerFilter(SearchQuery filter)
